@@ -1,0 +1,35 @@
+using System.Web.Services;
+using System.Web.Services.Description;
+using System.Web.Services.Protocols;
+
+// Client proxy of the push service for app versions below Functions.oldApp (Web Reference "PushOld").
+namespace galnoVio.PushOld
+{
+    [WebServiceBinding(Name = "MPSoap", Namespace = "http://tempuri.org/")]
+    public class MP : SoapHttpClientProtocol
+    {
+        [SoapDocumentMethod("http://tempuri.org/SendPushMsgMulti", RequestNamespace = "http://tempuri.org/", ResponseNamespace = "http://tempuri.org/", Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
+        public void SendPushMsgMulti(string Sender, doNotification[] Notifications, short Priority)
+        {
+            Invoke("SendPushMsgMulti", new object[] { Sender, Notifications, Priority });
+        }
+
+        public void SendPushMsgMultiAsync(string Sender, doNotification[] Notifications, short Priority)
+        {
+            InvokeAsync("SendPushMsgMulti", new object[] { Sender, Notifications, Priority }, null);
+        }
+    }
+
+    public class doNotification
+    {
+        public string Token { get; set; }
+        public string Flag { get; set; }
+        public string Message { get; set; }
+        public string Type { get; set; }
+        public string UserID { get; set; }
+    }
+
+    public class Device
+    {
+    }
+}
