@@ -675,6 +675,9 @@ namespace galnoVio
                         config.Regular_Genuine = rs["Regular_Genuine"] == null ? 0 : int.Parse(rs["Regular_Genuine"].ToString());
                         config.Regular_Specific = rs["Regular_Specific"] == null ? 0 : int.Parse(rs["Regular_Specific"].ToString());
                         config.Regular_ChildCount = rs["Regular_ChildCount"] == null ? 0 : int.Parse(rs["Regular_ChildCount"].ToString());
+                        config.Regular_Genuine_Second = rs["Regular_Genuine_Second"] == null ? 0 : int.Parse(rs["Regular_Genuine_Second"].ToString());
+                        config.Regular_Specific_Second = rs["Regular_Specific_Second"] == null ? 0 : int.Parse(rs["Regular_Specific_Second"].ToString());
+                        config.Regular_ChildCount_Second = rs["Regular_ChildCount_Second"] == null ? 0 : int.Parse(rs["Regular_ChildCount_Second"].ToString());
                         config.Regular_MonthlyAmount = rs["Regular_MonthlyAmount"] == null ? 0 : Convert.ToDecimal(rs["Regular_MonthlyAmount"].ToString());
                         config.Regular_DailyReminderNotification = rs["Regular_DailyReminderNotification"] == null ? false : Convert.ToBoolean(rs["Regular_DailyReminderNotification"].ToString());
                         config.ReminderDatetreated = rs["ReminderDatetreated"] == null ? "" : rs["ReminderDatetreated"].ToString();
