@@ -16,7 +16,7 @@ namespace galnoVio.Push
 
         public void SendPushMsgMultiAsync(string Sender, doNotification[] Notifications, NotificationTypes Type)
         {
-            InvokeAsync("SendPushMsgMulti", new object[] { Sender, Notifications, Type }, null);
+            InvokeAsync("SendPushMsgMulti", new object[] { Sender, Notifications, Type }, state => { });
         }
     }
 

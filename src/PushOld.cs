@@ -16,7 +16,7 @@ namespace galnoVio.PushOld
 
         public void SendPushMsgMultiAsync(string Sender, doNotification[] Notifications, short Priority)
         {
-            InvokeAsync("SendPushMsgMulti", new object[] { Sender, Notifications, Priority }, null);
+            InvokeAsync("SendPushMsgMulti", new object[] { Sender, Notifications, Priority }, state => { });
         }
     }
 
