@@ -60,11 +60,11 @@ class TdsServer
             var db = new SqliteConnection("Data Source=" + path + ";Pooling=False");
             db.Open();
             SqlTranslator.RegisterFunctions(db);
-            Execute(db, "PRAGMA journal_mode=WAL", null, new List<SqlResult>(), false);
-            Execute(db, "PRAGMA busy_timeout=30000", null, new List<SqlResult>(), false);
+            Execute(db, "PRAGMA journal_mode=WAL", null, null);
+            Execute(db, "PRAGMA busy_timeout=30000", null, null);
             if (isNew)
             {
-                Execute(db, "CREATE TABLE __procs(name TEXT PRIMARY KEY COLLATE NOCASE, body TEXT)", null, new List<SqlResult>(), false);
+                Execute(db, "CREATE TABLE __procs(name TEXT PRIMARY KEY COLLATE NOCASE, body TEXT)", null, null);
                 if (scripts.TryGetValue(catalog, out string script))
                 {
                     foreach (string batch in System.Text.RegularExpressions.Regex.Split(File.ReadAllText(script), @"^\s*GO\s*$", System.Text.RegularExpressions.RegexOptions.Multiline | System.Text.RegularExpressions.RegexOptions.IgnoreCase))
@@ -86,17 +86,17 @@ class TdsServer
             {
                 var (name, body) = SqlTranslator.ParseProcedure(statement);
                 Execute(db, "INSERT OR REPLACE INTO __procs(name, body) VALUES (@name, @body)",
-                    new Dictionary<string, object> { { "@name", name }, { "@body", body } }, new List<SqlResult>(), false);
+                    new Dictionary<string, object> { { "@name", name }, { "@body", body } }, null);
                 continue;
             }
-            Execute(db, statement, parameters, results, true);
+            Execute(db, statement, parameters, results);
         }
     }
 
     public static void RunProcedure(SqliteConnection db, string name, Dictionary<string, object> parameters, List<SqlResult> results)
     {
         var found = new List<SqlResult>();
-        Execute(db, "SELECT body FROM __procs WHERE name = @name", new Dictionary<string, object> { { "@name", name } }, found, true);
+        Execute(db, "SELECT body FROM __procs WHERE name = @name", new Dictionary<string, object> { { "@name", name } }, found);
         if (found[0].Rows.Count == 0)
         {
             throw new SqlError("Could not find stored procedure '" + name + "'.");
@@ -104,7 +104,7 @@ class TdsServer
         RunBatch(db, (string)found[0].Rows[0][0], parameters, results);
     }
 
-    static void Execute(SqliteConnection db, string sql, Dictionary<string, object> parameters, List<SqlResult> results, bool keep)
+    static void Execute(SqliteConnection db, string sql, Dictionary<string, object> parameters, List<SqlResult> results)
     {
         sqlite3 handle = db.Handle;
         if (raw.sqlite3_prepare_v2(handle, sql, out sqlite3_stmt stmt, out string _) != raw.SQLITE_OK)
@@ -164,10 +164,7 @@ class TdsServer
             result.Command = verb switch { "SELECT" => (ushort)0xC1, "INSERT" => (ushort)0xC3, "DELETE" => (ushort)0xC4, "UPDATE" => (ushort)0xC5, _ => (ushort)0 };
             result.RowsAffected = result.Command == 0xC1 ? result.Rows.Count
                 : raw.sqlite3_stmt_readonly(stmt) == 0 && result.Command != 0 ? raw.sqlite3_changes(handle) : -1;
-            if (keep)
-            {
-                results.Add(result);
-            }
+            results?.Add(result);
         }
     }
 }
