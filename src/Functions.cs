@@ -59,6 +59,7 @@ namespace galnoVio
 
 
                 var affectedRows = myCommand.ExecuteNonQuery();
+                myConnection.Close();
 
 
 
@@ -103,6 +104,7 @@ namespace galnoVio
 
 
                 var affectedRows = myCommand.ExecuteNonQuery();
+                myConnection.Close();
 
                 return true;
 

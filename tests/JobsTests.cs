@@ -27,16 +27,21 @@ namespace galnoVio.Tests
         [Fact]
         public void ProgramStartsAndRunsACycle()
         {
-            object lastLog = Db.Rows(Db.Logs, "select coalesce(max(ID), 0) from AmbassadorProgram_Logs")[0][0];
+            // Enough rows that one cycle writes several hundred log rows, and the daily reminder ends it.
+            for (int id = 301; id <= 320; id++)
+            {
+                QualifyingAmbassador(id, 3, 2, 2);
+            }
+            Db.Exec("update AmbassadorProgram_Config set Regular_DailyReminderNotificationHour = 0");
             Process program = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "galnoVio.exe") + "\"") { UseShellExecute = false });
             try
             {
-                for (int i = 0; i < 60 && Db.Rows(Db.Logs, "select ID from AmbassadorProgram_Logs where ID > @p0 and FunctionName = 'RegularPushPayment'", lastLog).Count == 0; i++)
+                for (int i = 0; i < 60 && !((string)Db.Scalar("select ReminderDatetreated from AmbassadorProgram_Config")).StartsWith(today); i++)
                 {
                     Thread.Sleep(1000);
                 }
                 Assert.StartsWith(today, (string)Db.Scalar("select srv_dateProcessed from AmbassadorProgram_SrvDetails"));
-                Assert.NotEmpty(Db.Rows(Db.Logs, "select ID from AmbassadorProgram_Logs where ID > @p0 and FunctionName = 'RegularPushPayment'", lastLog));
+                Assert.StartsWith(today, (string)Db.Scalar("select ReminderDatetreated from AmbassadorProgram_Config"));
             }
             finally
             {
