@@ -2293,12 +2293,11 @@ namespace galnoVio
                                     Child = ChildCount / thrsChildCount;
                                 }
 
-                                // Picks the smallest of the three levels, and ties fall through to
-                                // Child. For example, levels 2, 3, 2 give Child = 2, and levels 1,
-                                // 1, 3 also fall to Child, giving 3.
-                                if (Genuinelvl < Spcific && Genuinelvl < Child)
+                                // Picks the smallest of the three levels. For example, levels 2,
+                                // 3, 2 give 2, and levels 1, 1, 3 give 1.
+                                if (Genuinelvl <= Spcific && Genuinelvl <= Child)
                                     NoOfAmount = Genuinelvl;
-                                else if (Spcific < Genuinelvl && Spcific < Child)
+                                else if (Spcific <= Genuinelvl && Spcific <= Child)
                                     NoOfAmount = Spcific;
                                 else
                                     NoOfAmount = Child;
@@ -2902,6 +2901,7 @@ namespace galnoVio
                     {
                         ProAmbassadors Model = new ProAmbassadors();
                         Model.AmbassadorUserID = User.AmbassadorUserID;
+                        Model.cycle = User.cycle;
                         // The professional reward is unique users × the per-user amount, with no
                         // truncation.
                         Model.Amount = countunique * config.Professional_AmountPerUser;
@@ -3270,8 +3270,6 @@ namespace galnoVio
                     string KeyClientUserID = "@ClientUserID" + i;
                     parameters.Add(KeyClientUserID, 0);
                     parameters.Add(KeyDateTreated, DateTreated);
-                    // User.cycle is never set in the loop that builds ProAmbassadors, so it
-                    // carries the type's default value. The cycle written is that value + 1.
                     parameters.Add(Keycycle, User.cycle + 1);
                     parameters.Add(Type, 0);
                     parameters.Add(KeyAmbUserID, User.AmbassadorUserID);
@@ -3910,20 +3908,16 @@ namespace galnoVio
                                 rem_Child = ChildCount % thrsChildCount;
                                 if (rem_Child > 0) { Child++; }
                             }
-                            // Takes the largest level, and ties fall through to Child. For
-                            // example, levels 2, 2, 1 give Child = 1.
-                            if (Genuinelvl > Spcific && Genuinelvl > Child)
+                            // Takes the largest level. For example, levels 2, 2, 1 give 2.
+                            if (Genuinelvl >= Spcific && Genuinelvl >= Child)
                                 BestCount = Genuinelvl;
-                            else if (Spcific > Genuinelvl && Spcific > Child)
+                            else if (Spcific >= Genuinelvl && Spcific >= Child)
                                 BestCount = Spcific;
                             else
                                 BestCount = Child;
-                            // The child test uses the base Regular_ChildCount even for cycle 2, so
-                            // second-cycle users are matched against the base child threshold
-                            // here.
                             if ((GenuineCount == thrsGenuineCount
                             || User.Regular_SpecificActions == thrsSpecific
-                            || ChildCount == config.Regular_ChildCount) && BestCount == 1)
+                            || ChildCount == thrsChildCount) && BestCount == 1)
                             {
                                 fillPersonalInfo += Dynamictextlst.Where(o => o.Functions == "OnTrackProgram").FirstOrDefault().CurrentText;
                             }

@@ -204,7 +204,7 @@ namespace galnoVio.Tests
         public void PayoutTakesTheSmallestLevelAndTruncatesTheAmount()
         {
             Db.Exec("update AmbassadorProgram_Config set Regular_MonthlyAmount = 12.345");
-            QualifyingAmbassador(251, 6, 2, 4);
+            QualifyingAmbassador(251, 3, 2, 6);
 
             fn.RegularPushPayment(fn.GetAmbassadorProgramConfig());
 
@@ -243,6 +243,9 @@ namespace galnoVio.Tests
         {
             Db.Ambassador(261, 0, 10);
             Db.Ambassador(262, 1, 10, 2, 1);
+            QualifyingAmbassador(263, 4, 3, 1);
+            QualifyingAmbassador(264, 0, 0, 3);
+            Db.Exec("update Users_Ambassadors set cycle = 2 where AmbassadorUserID = 264");
             string month = DateTime.Now.AddMonths(1).ToString("MMMM");
 
             fn.RegularAmbassadorUsers(fn.GetAmbassadorProgramConfig());
@@ -250,6 +253,8 @@ namespace galnoVio.Tests
 
             Assert.Equal("Your progress: 0 genuine actions, 0 specific actions, 0 active clients. Start now to earn 50 on " + month + " 1st.", Inbox(261));
             Assert.Equal("Your progress: 0 genuine actions, 1 specific actions, 0 active clients. You are below target: reach it to earn 50 on " + month + " 1st.", Inbox(262));
+            Assert.Equal("Your progress: 4 genuine actions, 3 specific actions, 1 active clients. You passed the target and can earn 100 on " + month + " 1st.", Inbox(263));
+            Assert.Equal("Your progress: 0 genuine actions, 0 specific actions, 3 active clients. You are on track to earn 50 on " + month + " 1st.", Inbox(264));
             Assert.StartsWith(today, (string)Db.Scalar("select ReminderNotified from Users_Ambassadors where AmbassadorUserID = 262"));
             Assert.StartsWith(today, (string)Db.Scalar("select ReminderDatetreated from AmbassadorProgram_Config"));
         }
@@ -257,7 +262,7 @@ namespace galnoVio.Tests
         [Fact]
         public void ProfessionalsArePaidPerUniquePayerOrDeleted()
         {
-            Db.Ambassador(271, 2, 30);
+            Db.Ambassador(271, 2, 30, 2);
             Db.Ambassador(275, 2, 30);
             Db.Exec("update Users_Ambassadors set Professional_MinimumUsers = 1, Professional_MinimumAmount = 10");
             Db.Transaction(71, 272, "P2P", 1, 271, 15);
@@ -267,8 +272,8 @@ namespace galnoVio.Tests
 
             fn.ProfessionalsAmbassadorUsers(fn.GetAmbassadorProgramConfig());
 
-            Assert.Equal(new object[] { 2.00m, 0 }, Db.Rows(Db.Main, "select Amount, cycle from users_Ambassadors_Payment where UserID = 271")[0]);
-            Assert.Equal(new object[] { "Active", 1 }, Db.Rows(Db.Main, "select Status, cycle from Users_Ambassadors where AmbassadorUserID = 271")[0]);
+            Assert.Equal(new object[] { 2.00m, 2 }, Db.Rows(Db.Main, "select Amount, cycle from users_Ambassadors_Payment where UserID = 271")[0]);
+            Assert.Equal(new object[] { "Active", 3 }, Db.Rows(Db.Main, "select Status, cycle from Users_Ambassadors where AmbassadorUserID = 271")[0]);
             Assert.Equal("Deleted", Db.Scalar("select Status from Users_Ambassadors where AmbassadorUserID = 275"));
         }
 
