@@ -1859,7 +1859,7 @@ namespace galnoVio
                                                 // An ambassador id is collected whenever a reminder
                                                 // is built, even if both the push and inbox flags
                                                 // are off. Such ids still get DateNotified updated
-                                                // only if some push list is non-empty.
+                                                // only if some push or inbox list is non-empty.
                                                 freedInUserIDs += Client.AmbassadorUserID + ",";
                                             }
                                             else if (DiffrenceFromTreatment == config.Regular_DayofSecondNotification)
@@ -2039,12 +2039,17 @@ namespace galnoVio
                             freedInUserIDs = freedInUserIDs.Remove(freedInUserIDs.Length - 1);
                     }
 
-                    // Only the push list triggers Push. Reminders queued only for the inbox
-                    // (listofpaidamabssadorsinbox) are not written anywhere here.
+                    // Push writes an inbox row for each reminder it sends. Reminders kept for the
+                    // inbox alone are written through PushInbox, and their ambassadors stamped.
                     if (listofpaidamabssadors.Count() > 0)
                     {
                         // Push to inbox for pre client cycle up
                         Push(listofpaidamabssadors, freedInUserIDs, "CHILD");
+                    }
+                    List<TemplateForm> listofinboxonly = listofpaidamabssadorsinbox.Except(listofpaidamabssadors).ToList();
+                    if (listofinboxonly.Count() > 0 && PushInbox(listofinboxonly) == "1")
+                    {
+                        UpdateAmbassadorUserList(freedInUserIDs, "CHILD");
                     }
 
 

@@ -89,7 +89,7 @@ namespace galnoVio.Tests
             }
             Exec("delete from AmbassadorProgram_SrvDetails where srv_name <> 'AmbassadorProgramService1'");
             Exec("update AmbassadorProgram_SrvDetails set srv_status = 'ON', priority = 1, srv_dateProcessed = ''");
-            Exec("update AmbassadorProgram_Config set Regular_MonthlyAmount = 50, Regular_DailyReminderNotificationHour = 9, ReminderDatetreated = ''");
+            Exec("update AmbassadorProgram_Config set Regular_MonthlyAmount = 50, Regular_DailyReminderNotificationHour = 9, ReminderDatetreated = '', Regular_FirstdemoNotification = 1");
         }
 
         public static void User(decimal id, string appVersion = "4.1.0", string model = "iPhone 12", string mobile = Mobile)

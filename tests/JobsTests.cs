@@ -116,6 +116,15 @@ namespace galnoVio.Tests
             Assert.Equal("Active", Db.Scalar("select Status from Users_Ambassadors_Clients where ClientUserID = 204"));
             Assert.Equal("Your friend +96170123456 has 4 days left to finish the demo.", Inbox(201));
             Assert.StartsWith(today, (string)Db.Scalar("select DateNotified from Users_Ambassadors where AmbassadorUserID = 201"));
+
+            // A reminder kept for the inbox alone is written once, and the ambassador is stamped.
+            Db.Exec("update AmbassadorProgram_Config set Regular_FirstdemoNotification = 0");
+            Db.Ambassador(205, 0, 40);
+            Db.Client(205, 206, 0, 3);
+            fn.RegularAmbassadorChild(fn.GetAmbassadorProgramConfig());
+            fn.RegularAmbassadorChild(fn.GetAmbassadorProgramConfig());
+            Assert.Equal("Your friend +96170123456 has 4 days left to finish the demo.", Db.Rows(Db.Main, "select Body from User_Inbox where UserID = 205").Single()[0]);
+            Assert.StartsWith(today, (string)Db.Scalar("select DateNotified from Users_Ambassadors where AmbassadorUserID = 205"));
         }
 
         [Fact]
