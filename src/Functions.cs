@@ -1196,9 +1196,8 @@ namespace galnoVio
             }
             catch (Exception ex)
             {
-                // Only the inner exception is passed. When there is none, InsertErrorLogs reads
-                // null.Message, fails inside its own catch, and nothing is logged.
-                InsertErrorLogs("GetAmbassadorChildActions", ex.InnerException);
+                // The inner exception is logged when there is one, else the exception itself.
+                InsertErrorLogs("GetAmbassadorChildActions", ex.InnerException ?? ex);
 
                 return null;
             }
@@ -1277,7 +1276,7 @@ namespace galnoVio
             }
             catch (Exception ex)
             {
-                InsertErrorLogs("GetUsers", ex.InnerException);
+                InsertErrorLogs("GetUsers", ex.InnerException ?? ex);
 
                 return null;
             }
@@ -3174,7 +3173,7 @@ namespace galnoVio
             }
             catch (Exception ex)
             {
-                InsertErrorLogs("GetProfessionalAmbassadorActions", ex.InnerException);
+                InsertErrorLogs("GetProfessionalAmbassadorActions", ex.InnerException ?? ex);
                 return null;
             }
             finally
@@ -3226,7 +3225,7 @@ namespace galnoVio
             }
             catch (Exception ex)
             {
-                InsertErrorLogs("GetRegularAmbassadorActions", ex.InnerException);
+                InsertErrorLogs("GetRegularAmbassadorActions", ex.InnerException ?? ex);
                 return null;
             }
             finally
@@ -3459,6 +3458,7 @@ namespace galnoVio
                         myCommand.Parameters.AddWithValue(k.Key, k.Value);
                     }
                     int rowsAffected = myCommand.ExecuteNonQuery();
+                    myConnection.Close();
                 }
 
                 List<User_Inbox> Inboxes = getInbox(refNo);
@@ -3497,10 +3497,9 @@ namespace galnoVio
                         myNotification.Type = "android";
                     }
 
-                    // Ordinal string comparison, so versions compare character by character. For
-                    // example, "10.0.0" sorts before "4.0.0" and goes to the old service, while
-                    // "4.0.0" itself goes to the new one.
-                    if(String.Compare(inUser.AppVersion,oldApp) < 0)
+                    // Versions compare part by part, so "10.0.0" goes to the new service and "3.9.1"
+                    // to the old one; a version that does not parse goes to the old one.
+                    if(!Version.TryParse(inUser.AppVersion, out Version appVersion) || appVersion < new Version(oldApp))
                     {
                         galnoVio.PushOld.doNotification myNotificationold = new galnoVio.PushOld.doNotification();
 
@@ -3718,6 +3717,7 @@ namespace galnoVio
                     myCommand.Parameters.AddWithValue(k.Key, k.Value);
                 }
                 int rowsAffected = myCommand.ExecuteNonQuery();
+                myConnection.Close();
 
                 InsertLogs("PushInbox", "rowsAffected: " + rowsAffected);
 
