@@ -1330,7 +1330,6 @@ namespace galnoVio
                         InsertLogs("GetWallettoExternal", "info : " + serializeToJSON(info));
                         if (info != null)
                         {
-                            Predicate<CustomizedMerchant> lambda = (CustomizedMerchant cm) => cm.MerchantID == info.ReceiverID;
                             var CustomizedMerchants = getCustomizedMerchants();
                             CustomizedMerchant custmerchant = CustomizedMerchants.Where(o => o.MerchantID == info.ReceiverID).FirstOrDefault();
                             if (custmerchant != null)
@@ -1750,9 +1749,8 @@ namespace galnoVio
                         // daydifference limits reminders to at most one per day per ambassador,
                         // since Push with "CHILD" rewrites DateNotified.
                         int daydifference = (DateTime.Now - datenotifed).Days;
-                        List<AmbassadorActionsByDay> CurrentAmbassadorChildslst = new List<AmbassadorActionsByDay>();
-                        long DiffrenceFromTreatment = 0;
-                        DiffrenceFromTreatment = GetDiffrenceFrom(Client.ClientUserID, "REGULAR");
+                        List<AmbassadorActionsByDay> CurrentAmbassadorChildslst;
+                        long DiffrenceFromTreatment = GetDiffrenceFrom(Client.ClientUserID, "REGULAR");
 
                         // numberofdays is the number of demo days left, shown in reminders. It is
                         // negative once the demo is over.
@@ -2231,8 +2229,7 @@ namespace galnoVio
                     {
                         TemplateForm model = new TemplateForm();
                         decimal Amount = 0;
-                        List<AmbassadorActionsByDay> Listofactions = new List<AmbassadorActionsByDay>();
-                        Listofactions = GetRegularAmbassadorActions(User.AmbassadorUserID);
+                        List<AmbassadorActionsByDay> Listofactions = GetRegularAmbassadorActions(User.AmbassadorUserID);
                         if (Listofactions.Where(o => o.Description.ToUpper() == "MERCHANTEXTERNAL").Count() > 0)
                         {
                             Listofactions = GetWallettoExternal(Listofactions);
@@ -2617,7 +2614,6 @@ namespace galnoVio
 
                 connection = new SqlConnection(this.connection);
                 cmd = new SqlCommand();
-                cmd1 = new SqlCommand();
                 string sql = null;
                 // Invitations qualify only if created after the ambassador joined. DateCreated has
                 // "000" appended so it compares with the 17-digit DateAdded. For example,
@@ -2819,7 +2815,6 @@ namespace galnoVio
             SqlConnection connection = null;
             SqlDataReader rs = null;
             List<decimal> UsersAmbassadorlst = new List<decimal>();
-            Functions funclog = new Functions();
             try
             {
                 InsertLogs("GetAllAmbassadorUsers", "Getting AllAmbassadorUsers");
@@ -2847,7 +2842,7 @@ namespace galnoVio
                 }
                 connection.Close();
 
-                InsertLogs("GetAllAmbassadorUsers", "UsersAmbassadors : " + funclog.serializeToJSON(UsersAmbassadorlst));
+                InsertLogs("GetAllAmbassadorUsers", "UsersAmbassadors : " + serializeToJSON(UsersAmbassadorlst));
 
 
 
@@ -2889,14 +2884,12 @@ namespace galnoVio
                 List<ProAmbassadors> Passedlst = new List<ProAmbassadors>();
                 foreach (Users_Ambassadors User in listofusers)
                 {
-                    List<AmbassadorActionsByDay> Listofactions = new List<AmbassadorActionsByDay>();
-                    long DiffrenceFromTreatment = 0;
-                    DiffrenceFromTreatment = GetDiffrenceFrom(User.AmbassadorUserID, "PROFESSIONALS");
+                    long DiffrenceFromTreatment = GetDiffrenceFrom(User.AmbassadorUserID, "PROFESSIONALS");
                     // The required unique users grow with elapsed days: floor(MinimumUsers × days
                     // / 30) + 1. For example, 10 users after 45 days gives 450 / 30 + 1 = 16. The
                     // product is computed in long before the division.
                     long Minimumusers = Convert.ToInt64((User.Professional_MinimumUsers * DiffrenceFromTreatment / 30)) + 1;
-                    Listofactions = GetProfessionalAmbassadorActions(User.AmbassadorUserID, User.Professional_MinimumAmount);
+                    List<AmbassadorActionsByDay> Listofactions = GetProfessionalAmbassadorActions(User.AmbassadorUserID, User.Professional_MinimumAmount);
                     // Counts distinct AdditionalInfo values, which are treated here as the number
                     // of unique users.
                     int countunique = Listofactions.Select(o => o.AdditionalInfo).Distinct().Count();
@@ -3061,7 +3054,6 @@ namespace galnoVio
             SqlCommand cmd = null;
             SqlConnection connection = null;
             SqlDataReader rs = null;
-            List<Users_Ambassadors> Modal = new List<Users_Ambassadors>();
             try
             {
                 InsertLogs("GetActiveChild", "AmbassadorUserID: " + AmbassadorUserID);
@@ -3376,10 +3368,7 @@ namespace galnoVio
                 proserviceold.Url = PushURLOld;
                 InsertLogs("Push", "Push Flag: " + notificationFlag + ",TemplateForm: " + serializeToJSON(TemplateForm) 
                     + ",listofInUserIDs: " + listofInUserIDs);
-                string DateGenerated = DateTime.Now.ToString("yyMMddHHmmss");
-                Device[] pushDevices = new Device[0];
                 doNotification[] pushListone = new galnoVio.Push.doNotification[0];
-                galnoVio.PushOld.Device[] pushLis = new galnoVio.PushOld.Device[0];
                 galnoVio.PushOld.doNotification[] pushListoneold = new galnoVio.PushOld.doNotification[0];
                 List<User_Master> users = GetUsers(listofInUserIDs);
 
@@ -3446,8 +3435,6 @@ namespace galnoVio
                     {
                         myConnection.Close();
                     }
-                    myCommand = new SqlCommand(sql, myConnection);
-
                     myConnection.Open();
                     myCommand = myConnection.CreateCommand();
                     myCommand.Parameters.Clear();
@@ -3474,28 +3461,8 @@ namespace galnoVio
                     string model = inUser.Model;
                     string token = inUser.Token;
 
-
-                    doNotification myNotification = new doNotification();
-
-                    myNotification.Token = token;
-
-                    myNotification.Flag = notificationFlag;
-                    myNotification.Message = inb.Body;
-                    myNotification.InboxID = inb.ID.ToString();
-
-
-
                     // Devices whose model contains IPHONE or IPAD are sent as ios. Everything
                     // else, including an empty model, is sent as android.
-                    if (model.ToUpper().Contains("IPHONE") || model.ToUpper().Contains("IPAD"))
-                    {
-                        myNotification.Type = "ios";
-
-                    }
-                    else
-                    {
-                        myNotification.Type = "android";
-                    }
 
                     // Versions compare part by part, so "10.0.0" goes to the new service and "3.9.1"
                     // to the old one; a version that does not parse goes to the old one.
@@ -3673,7 +3640,6 @@ namespace galnoVio
                 string sql = "";
                 Dictionary<string, object> parameters = new Dictionary<string, object>();
 
-                string DateGenerated = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                 int i = 0;
                 foreach (TemplateForm TInbox in TemplateForm)
                 {
@@ -3705,8 +3671,6 @@ namespace galnoVio
                     i++;
                 }
                 InsertLogs("PushInbox", "Query: " + sql);
-                myCommand = new SqlCommand(sql, myConnection);
-
                 myConnection.Open();
                 myCommand = myConnection.CreateCommand();
                 myCommand.Parameters.Clear();
@@ -3809,14 +3773,12 @@ namespace galnoVio
                 InsertLogs("RegularAmbassadorUsers", "Get Regular AmbassadorUsers");
                 List<DynamicText> Dynamictextlst = GetAmbassadorDynamicText();
                 List<TemplateForm> listofunderperfomed = new List<TemplateForm>();
-                clsEncryption ende = new clsEncryption();
 
                 string listofoutUserIDs = "";
                 List<int> Type = new List<int>();
                 Type.Add(0);
                 Type.Add(1);
-                List<Users_Ambassadors> listofendemousers = new List<Users_Ambassadors>();
-                listofendemousers = GetAmbassadorUsers(Type);
+                List<Users_Ambassadors> listofendemousers = GetAmbassadorUsers(Type);
                 InsertLogs("RegularAmbassadorUsers", "AmbassadorUserList: " + serializeToJSON(listofendemousers));
                 if (listofendemousers.Count() != 0)
                 {
@@ -3840,8 +3802,7 @@ namespace galnoVio
                             thrsSpecific = config.Regular_Specific;
                             thrsChildCount = config.Regular_ChildCount;
                         }
-                        List<AmbassadorActionsByDay> Listofactions = new List<AmbassadorActionsByDay>();
-                        Listofactions = GetRegularAmbassadorActions(User.AmbassadorUserID);
+                        List<AmbassadorActionsByDay> Listofactions = GetRegularAmbassadorActions(User.AmbassadorUserID);
                         if (Listofactions.Where(o => o.Description.ToUpper() == "MERCHANTEXTERNAL").Count() > 0)
                         {
                             Listofactions = GetWallettoExternal(Listofactions);
@@ -3979,28 +3940,22 @@ namespace galnoVio
             {
                 InsertLogs("DeletedRegularAmbassadorChild", "Get Regular AmbassadorUsers");
                 List<DynamicText> Dynamictextlst = GetAmbassadorDynamicText();
-                List<TemplateForm> listofpaidamabssadors = new List<TemplateForm>();
-                List<TemplateForm> listofpaidamabssadorsinbox = new List<TemplateForm>();
-                clsEncryption ende = new clsEncryption();
                 InsertLogs("DeletedRegularAmbassadorChild", "Get AmbassadorUsers Demo Cycle");
 
                 
 
 
                 List<Users_Ambassadors_Clients> UsersRegularlst = GetRegularDeltedChildAmbassadorUsers(config);
-                List<Users_Ambassadors_Clients> PassedAmbassadors = new List<Users_Ambassadors_Clients>();
                 if (UsersRegularlst.Count() != 0)
                 {
                     foreach (Users_Ambassadors_Clients Client in UsersRegularlst)
                     {
 
 
-                        List<AmbassadorActionsByDay> CurrentAmbassadorChildslst = new List<AmbassadorActionsByDay>();
-                        long DiffrenceFromTreatment = 0;
                         // "DELETED" measures from DateEnrolled and ignores Status, so it applies
                         // to clients already marked Deleted.
-                        DiffrenceFromTreatment = GetDiffrenceFrom(Client.ClientUserID, "DELETED");
-                        CurrentAmbassadorChildslst = GetAmbassadorChildActions(Client.ClientUserID, DiffrenceFromTreatment);
+                        long DiffrenceFromTreatment = GetDiffrenceFrom(Client.ClientUserID, "DELETED");
+                        GetAmbassadorChildActions(Client.ClientUserID, DiffrenceFromTreatment);
                     }
                 }
             }

@@ -30,10 +30,6 @@ namespace galnoVio.Push
         public string UserID { get; set; }
     }
 
-    public class Device
-    {
-    }
-
     public enum NotificationTypes
     {
         Others

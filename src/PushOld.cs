@@ -28,8 +28,4 @@ namespace galnoVio.PushOld
         public string Type { get; set; }
         public string UserID { get; set; }
     }
-
-    public class Device
-    {
-    }
 }
