@@ -2089,15 +2089,15 @@ namespace galnoVio
                     {
                         // Truncates the configured amount to two decimals. For example, 5.678
                         // becomes 5.67.
-                        Amount = Math.Floor(Convert.ToDecimal(config.Regular_Amountdemocycle) * 100) / 100;
+                        Amount = Math.Floor(config.Regular_Amountdemocycle * 100) / 100;
                     }
                     else if (PassedList[i].cycle == 1)
                     {
-                        Amount = Math.Floor(Convert.ToDecimal(config.Regular_Amountfisrtcycle) * 100) / 100;
+                        Amount = Math.Floor(config.Regular_Amountfisrtcycle * 100) / 100;
                     }
                     else if (PassedList[i].cycle == 2)
                     {
-                        Amount = Math.Floor(Convert.ToDecimal(config.Regular_Amountsecondcycle) * 100) / 100;
+                        Amount = Math.Floor(config.Regular_Amountsecondcycle * 100) / 100;
                     }
                     string Type = "@Type" + i;
                     string KeyDateTreated = "@DateTreated" + i;
@@ -2305,7 +2305,7 @@ namespace galnoVio
                                 // The amount is MonthlyAmount × level, truncated down to two
                                 // decimals. For example, 12.345 × 2 = 24.69, and 10.999 × 1 =
                                 // 10.99.
-                                Amount = Math.Floor(Convert.ToDecimal(config1.Regular_MonthlyAmount) * NoOfAmount * 100) / 100;
+                                Amount = Math.Floor(config1.Regular_MonthlyAmount * NoOfAmount * 100) / 100;
                                 string KeyDateTreated = "@DateTreated" + j;
                                 string Keycycle = "@cycle" + j;
                                 string KeyClientUserID = "@ClientUserID" + j;
@@ -2888,7 +2888,7 @@ namespace galnoVio
                     // The required unique users grow with elapsed days: floor(MinimumUsers × days
                     // / 30) + 1. For example, 10 users after 45 days gives 450 / 30 + 1 = 16. The
                     // product is computed in long before the division.
-                    long Minimumusers = Convert.ToInt64((User.Professional_MinimumUsers * DiffrenceFromTreatment / 30)) + 1;
+                    long Minimumusers = User.Professional_MinimumUsers * DiffrenceFromTreatment / 30 + 1;
                     List<AmbassadorActionsByDay> Listofactions = GetProfessionalAmbassadorActions(User.AmbassadorUserID, User.Professional_MinimumAmount);
                     // Counts distinct AdditionalInfo values, which are treated here as the number
                     // of unique users.
@@ -3457,7 +3457,7 @@ namespace galnoVio
                     // Every inbox row must match a user returned by GetUsers. A recipient missing
                     // from listofInUserIDs or from user_lite makes inUser null, and the whole push
                     // fails in the outer catch after the inbox rows are already written.
-                    User_Master inUser = users.Where(o => o.UserID == (decimal)inb.UserID).FirstOrDefault();
+                    User_Master inUser = users.Where(o => o.UserID == inb.UserID).FirstOrDefault();
                     string model = inUser.Model;
                     string token = inUser.Token;
 
@@ -3518,7 +3518,7 @@ namespace galnoVio
                 {
                     if (pushListoneold.Count() > 0)
                     {
-                        proserviceold.SendPushMsgMultiAsync("AmbassadorReminder", pushListoneold, (short)1);
+                        proserviceold.SendPushMsgMultiAsync("AmbassadorReminder", pushListoneold, 1);
                         // The 20-second pause is kept after the old-service call, so a change here
                         // changes the run time of every push that has old-app users.
                         System.Threading.Thread.Sleep(20000);
@@ -3541,7 +3541,7 @@ namespace galnoVio
                 }
                 // DateNotified or ReminderNotified is stamped even when the push calls failed,
                 // because the inbox rows already exist.
-                UpdateAmbassadorUserList(listofInUserIDs.ToString(), type);
+                UpdateAmbassadorUserList(listofInUserIDs, type);
                 return "1";
             }
             catch (Exception ex)
