@@ -2268,10 +2268,10 @@ namespace galnoVio
                             && User.Regular_SpecificActions >= thrsSpecific
                             && ChildCount >= thrsChildCount)
                         {
-                            // The payout is also gated to Mondays ((int)DayOfWeek.Monday == 1) and
+                            // The payout is also gated to Mondays and
                             // to at least 28 days since DateTreated. A qualifying user on any
                             // other day gets nothing and no message in this run.
-                            if (User.Diffrence >= 28 && dayofweek == 1)
+                            if (User.Diffrence >= 28 && dayofweek == (int)DayOfWeek.Monday)
                             {
                                 int Genuinelvl = 0;
                                 int Spcific = 0;
@@ -3419,7 +3419,7 @@ namespace galnoVio
                         parameters.Add(KeyisDebit, false);
                         parameters.Add(KeyisRequest, false);
                         parameters.Add(KeyisMerchant, false);
-                        parameters.Add(KeyFlag, "3");
+                        parameters.Add(KeyFlag, notificationFlag);
                         parameters.Add(KeyGenerator, "AmbassadorProgram");
                         parameters.Add(KeyDateGenerated, dateCreated);
                         parameters.Add(KeyRefNo, refNo);
