@@ -1728,12 +1728,12 @@ namespace galnoVio
             {
                 InsertLogs("RegularAmbassadorChild", "Get Regular AmbassadorUsers");
                 List<DynamicText> Dynamictextlst = GetAmbassadorDynamicText();
-                List<TemplateForm> listofpaidamabssadors = new List<TemplateForm>();
-                List<TemplateForm> listofpaidamabssadorsinbox = new List<TemplateForm>();
+                List<TemplateForm> listofreminders = new List<TemplateForm>();
+                List<TemplateForm> listofremindersinbox = new List<TemplateForm>();
                 clsEncryption ende = new clsEncryption();
                 InsertLogs("RegularAmbassadorChild", "Get AmbassadorUsers Demo Cycle");
 
-                string freedInUserIDs = "";
+                string remindedUserIDs = "";
                 List<Users_Ambassadors_Clients> UsersRegularlst = GetRegularChildAmbassadorUsers(config);
                 List<Users_Ambassadors_Clients> PassedAmbassadors = new List<Users_Ambassadors_Clients>();
                 if (UsersRegularlst.Count() != 0)
@@ -1847,17 +1847,17 @@ namespace galnoVio
 
                                                 if (config.Regular_FirstdemoNotification)
                                                 {
-                                                    listofpaidamabssadors.Add(Modal);
+                                                    listofreminders.Add(Modal);
                                                 }
                                                 if (config.Regular_FirstdemoInbox)
                                                 {
-                                                    listofpaidamabssadorsinbox.Add(Modal);
+                                                    listofremindersinbox.Add(Modal);
                                                 }
                                                 // An ambassador id is collected whenever a reminder
                                                 // is built, even if both the push and inbox flags
                                                 // are off. Such ids still get DateNotified updated
                                                 // only if some push or inbox list is non-empty.
-                                                freedInUserIDs += Client.AmbassadorUserID + ",";
+                                                remindedUserIDs += Client.AmbassadorUserID + ",";
                                             }
                                             else if (DiffrenceFromTreatment == config.Regular_DayofSecondNotification)
                                             {
@@ -1875,15 +1875,15 @@ namespace galnoVio
 
                                                 if (config.Regular_SeconddemoNotification)
                                                 {
-                                                    listofpaidamabssadors.Add(Modal);
+                                                    listofreminders.Add(Modal);
                                                 }
                                                 if (config.Regular_SeconddemoInbox)
                                                 {
-                                                    listofpaidamabssadorsinbox.Add(Modal);
+                                                    listofremindersinbox.Add(Modal);
                                                 }
 
 
-                                                freedInUserIDs += Client.AmbassadorUserID + ",";
+                                                remindedUserIDs += Client.AmbassadorUserID + ",";
                                             }
                                         }
                                     }
@@ -1908,13 +1908,13 @@ namespace galnoVio
 
                                             if (config.Regular_FirstdemoNotification)
                                             {
-                                                listofpaidamabssadors.Add(Modal);
+                                                listofreminders.Add(Modal);
                                             }
                                             if (config.Regular_FirstdemoInbox)
                                             {
-                                                listofpaidamabssadorsinbox.Add(Modal);
+                                                listofremindersinbox.Add(Modal);
                                             }
-                                            freedInUserIDs += Client.AmbassadorUserID + ",";
+                                            remindedUserIDs += Client.AmbassadorUserID + ",";
                                         }
                                         else if (DiffrenceFromTreatment == config.Regular_DayofSecondNotification)
                                         {
@@ -1931,15 +1931,15 @@ namespace galnoVio
 
                                             if (config.Regular_SeconddemoNotification)
                                             {
-                                                listofpaidamabssadors.Add(Modal);
+                                                listofreminders.Add(Modal);
                                             }
                                             if (config.Regular_SeconddemoInbox)
                                             {
-                                                listofpaidamabssadorsinbox.Add(Modal);
+                                                listofremindersinbox.Add(Modal);
                                             }
 
 
-                                            freedInUserIDs += Client.AmbassadorUserID + ",";
+                                            remindedUserIDs += Client.AmbassadorUserID + ",";
                                         }
                                     }
 
@@ -2030,23 +2030,23 @@ namespace galnoVio
                         InsertLogs("RegularAmbassadorChild", "boolUpdateDemoFreed: " + boolUpdateDemoFreed);
                     }
 
-                    if (freedInUserIDs != "" && freedInUserIDs != null)
+                    if (remindedUserIDs != "" && remindedUserIDs != null)
                     {
-                        if (freedInUserIDs[freedInUserIDs.Length - 1] == ',')
-                            freedInUserIDs = freedInUserIDs.Remove(freedInUserIDs.Length - 1);
+                        if (remindedUserIDs[remindedUserIDs.Length - 1] == ',')
+                            remindedUserIDs = remindedUserIDs.Remove(remindedUserIDs.Length - 1);
                     }
 
                     // Push writes an inbox row for each reminder it sends. Reminders kept for the
                     // inbox alone are written through PushInbox, and their ambassadors stamped.
-                    if (listofpaidamabssadors.Count() > 0)
+                    if (listofreminders.Count() > 0)
                     {
                         // Push to inbox for pre client cycle up
-                        Push(listofpaidamabssadors, freedInUserIDs, "CHILD");
+                        Push(listofreminders, remindedUserIDs, "CHILD");
                     }
-                    List<TemplateForm> listofinboxonly = listofpaidamabssadorsinbox.Except(listofpaidamabssadors).ToList();
+                    List<TemplateForm> listofinboxonly = listofremindersinbox.Except(listofreminders).ToList();
                     if (listofinboxonly.Count() > 0 && PushInbox(listofinboxonly) == "1")
                     {
-                        UpdateAmbassadorUserList(freedInUserIDs, "CHILD");
+                        UpdateAmbassadorUserList(remindedUserIDs, "CHILD");
                     }
 
 
@@ -2380,10 +2380,10 @@ namespace galnoVio
                                     DateTime currDate = DateTime.Now;
                                     // On a Monday, 8 - DayOfWeek is 7, so {Date} becomes the
                                     // following Monday.
-                                    DateTime d2 = currDate.AddDays(8 - (double)currDate.DayOfWeek);
-                                    string SatDate = d2.ToString("dd") + ' ' + d2.ToString("MMMM") + ' ' + d2.ToString("yyyy");
+                                    DateTime nextMonday = currDate.AddDays(8 - (double)currDate.DayOfWeek);
+                                    string MondayDate = nextMonday.ToString("dd") + ' ' + nextMonday.ToString("MMMM") + ' ' + nextMonday.ToString("yyyy");
 
-                                    fillPersonalInfo = fillPersonalInfo.Replace("{Date}", SatDate)
+                                    fillPersonalInfo = fillPersonalInfo.Replace("{Date}", MondayDate)
                                                                         .Replace("{fname}", User.Fname);
                                     model.UserId = User.AmbassadorUserID;
                                     model.Message = fillPersonalInfo;
@@ -2401,23 +2401,23 @@ namespace galnoVio
                                 string fillPersonalInfo = "";
                                 fillPersonalInfo += Dynamictextlst.Where(o => o.Functions == "RegularFailedDailyReminder").FirstOrDefault().CurrentText;
                                 DateTime currDate = DateTime.Now;
-                                DateTime d2 = currDate;
+                                DateTime nextMonday = currDate;
                                 // On Sunday (DayOfWeek 0) the formula would give 8 days, so the
                                 // date is forced to the next day, the coming Monday. On other days
                                 // 8 - DayOfWeek also lands on the next Monday. For example,
                                 // Wednesday (3) + 5 gives Monday.
                                 if (dt.DayOfWeek == DayOfWeek.Sunday)
                                 {
-                                    d2 = currDate.AddDays(1);
+                                    nextMonday = currDate.AddDays(1);
                                 }
                                 else
                                 {
-                                    d2 = currDate.AddDays(8 - (double)currDate.DayOfWeek);
+                                    nextMonday = currDate.AddDays(8 - (double)currDate.DayOfWeek);
                                 }
 
-                                string SatDate = d2.ToString("dd") + ' ' + d2.ToString("MMMM") + ' ' + d2.ToString("yyyy");
+                                string MondayDate = nextMonday.ToString("dd") + ' ' + nextMonday.ToString("MMMM") + ' ' + nextMonday.ToString("yyyy");
 
-                                fillPersonalInfo = fillPersonalInfo.Replace("{Date}", SatDate)
+                                fillPersonalInfo = fillPersonalInfo.Replace("{Date}", MondayDate)
                                                                     .Replace("{fname}", User.Fname)
                                                                     .Replace("{Child}", ChildCount.ToString())
                                                                     .Replace("{Genuine}", GenuineCount.ToString())
@@ -2878,9 +2878,9 @@ namespace galnoVio
             try
             {
                 InsertLogs("ProfessionalsAmbassadorUsers", "Getting Professionals AmbassadorUsers");
-                List<int> aid = new List<int>();
-                aid.Add(2);
-                List<Users_Ambassadors> listofusers = GetAmbassadorUsers(aid);
+                List<int> Type = new List<int>();
+                Type.Add(2);
+                List<Users_Ambassadors> listofusers = GetAmbassadorUsers(Type);
                 List<ProAmbassadors> Passedlst = new List<ProAmbassadors>();
                 foreach (Users_Ambassadors User in listofusers)
                 {
@@ -3772,17 +3772,17 @@ namespace galnoVio
             {
                 InsertLogs("RegularAmbassadorUsers", "Get Regular AmbassadorUsers");
                 List<DynamicText> Dynamictextlst = GetAmbassadorDynamicText();
-                List<TemplateForm> listofunderperfomed = new List<TemplateForm>();
+                List<TemplateForm> listofreminders = new List<TemplateForm>();
 
-                string listofoutUserIDs = "";
+                string listofUserIDs = "";
                 List<int> Type = new List<int>();
                 Type.Add(0);
                 Type.Add(1);
-                List<Users_Ambassadors> listofendemousers = GetAmbassadorUsers(Type);
-                InsertLogs("RegularAmbassadorUsers", "AmbassadorUserList: " + serializeToJSON(listofendemousers));
-                if (listofendemousers.Count() != 0)
+                List<Users_Ambassadors> listofusers = GetAmbassadorUsers(Type);
+                InsertLogs("RegularAmbassadorUsers", "AmbassadorUserList: " + serializeToJSON(listofusers));
+                if (listofusers.Count() != 0)
                 {
-                    foreach (Users_Ambassadors User in listofendemousers)
+                    foreach (Users_Ambassadors User in listofusers)
                     {
                         TemplateForm model = new TemplateForm();
 
@@ -3908,21 +3908,21 @@ namespace galnoVio
                         }
                         model.UserId = User.AmbassadorUserID;
                         model.Message = fillPersonalInfo;
-                        listofunderperfomed.Add(model);
-                        listofoutUserIDs += User.AmbassadorUserID + ",";
+                        listofreminders.Add(model);
+                        listofUserIDs += User.AmbassadorUserID + ",";
                     }
                 }
                 // remove last , 
-                if (listofoutUserIDs != "" && listofoutUserIDs != null)
+                if (listofUserIDs != "" && listofUserIDs != null)
                 {
-                    if (listofoutUserIDs[listofoutUserIDs.Length - 1] == ',')
-                        listofoutUserIDs = listofoutUserIDs.Remove(listofoutUserIDs.Length - 1);
+                    if (listofUserIDs[listofUserIDs.Length - 1] == ',')
+                        listofUserIDs = listofUserIDs.Remove(listofUserIDs.Length - 1);
                 }
-                InsertLogs("RegularAmbassadorUsers", "TemplateFormnotlst: " + serializeToJSON(listofunderperfomed));
-                if (listofunderperfomed.Count() > 0)
+                InsertLogs("RegularAmbassadorUsers", "TemplateFormnotlst: " + serializeToJSON(listofreminders));
+                if (listofreminders.Count() > 0)
                 {
                     // Push to inbox
-                    Push(listofunderperfomed, listofoutUserIDs, "REMINDER");
+                    Push(listofreminders, listofUserIDs, "REMINDER");
 
                 }
 
