@@ -3895,10 +3895,10 @@ namespace galnoVio
                             DateTime date = DateTime.Now;
                             date = date.AddMonths(1);
                             string Month = date.ToString("MMMM");
-                            // The amount shown is the monthly amount with its fraction dropped,
-                            // times the best level. For example, 12.7 × 2 = 24, since
-                            // Convert.ToInt64 rounds 12.7 to 13 and 13 × 2 = 26. Convert.ToInt64
-                            // rounds to the nearest whole number, with halves going to even.
+                            // The amount shown is the monthly amount rounded to a whole number,
+                            // times the best level. For example, 12.7 × 2 gives 13 × 2 = 26.
+                            // Convert.ToInt64 rounds to the nearest whole number, with halves
+                            // going to even.
                             fillPersonalInfo = fillPersonalInfo
                                                 .Replace("{Amount}", (Convert.ToInt64(config.Regular_MonthlyAmount) * BestCount).ToString())
                                                 .Replace("{Date}", Month + " 1st");
